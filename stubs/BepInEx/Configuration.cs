@@ -8,21 +8,14 @@ using System.Text;
 
 namespace BepInEx.Configuration;
 
-public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
-{
-    public ConfigDefinition(string section, string key) { Section = section; Key = key; }
-    public string Section { get; }
-    public string Key { get; }
-    public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
-    public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
-    public override int GetHashCode() => HashCode.Combine(Section, Key);
-    public override string ToString() => Section + "." + Key;
-}
-
 public class ConfigDescription
 {
     public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-    { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0]; }
+    {
+        Description = description ?? "";
+        AcceptableValues = acceptableValues;
+        Tags = tags ?? new object[0];
+    }
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
     public object[] Tags { get; }
@@ -30,54 +23,48 @@ public class ConfigDescription
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-    public Type ValueType { get; }
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
 }
 
 public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
-        if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must not be greater than maxValue");
-        MinValue = minValue; MaxValue = maxValue;
+        MinValue = minValue;
+        MaxValue = maxValue;
     }
     public T MinValue { get; }
     public T MaxValue { get; }
-    public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
+    public override object Clamp(object value) =>
+        MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
 }
 
 public abstract class ConfigEntryBase
 {
-    protected ConfigEntryBase(ConfigFile owner, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+    protected ConfigEntryBase(ConfigFile owner, object defaultValue, ConfigDescription description)
     {
-        Owner = owner; Definition = definition; SettingType = settingType; DefaultValue = defaultValue;
+        Owner = owner;
+        DefaultValue = defaultValue;
         Description = description ?? new ConfigDescription("");
-        Type rangeType = Description.AcceptableValues?.ValueType;
-        if (rangeType != null && rangeType != settingType) throw new ArgumentException($"{definition}: acceptable values of {rangeType.Name} for a {settingType.Name} setting");
     }
     internal ConfigFile Owner { get; }
-    public ConfigDefinition Definition { get; }
     public ConfigDescription Description { get; }
-    public Type SettingType { get; }
     public object DefaultValue { get; }
-    public abstract object BoxedValue { get; set; }
+    public abstract object BoxedValue { get; }
     protected object ClampValue(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-    /// <summary>Takes a value read from the file (clamped, no event); false if it does not parse.</summary>
-    internal abstract bool Load(string text);
+    /// <summary>Takes a value read from the file, clamped and without an event; a value that does not
+    /// parse leaves the default.</summary>
+    internal abstract void Load(string text);
 }
 
 public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     T value;
-    internal ConfigEntry(ConfigFile owner, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-        : base(owner, definition, typeof(T), defaultValue, description) { value = (T)ClampValue(defaultValue); }
+    internal ConfigEntry(ConfigFile owner, T defaultValue, ConfigDescription description)
+        : base(owner, defaultValue, description) { value = (T)ClampValue(defaultValue); }
 
     public event EventHandler SettingChanged;
-    public new T DefaultValue => (T)base.DefaultValue;
-    public override object BoxedValue { get => Value; set => Value = (T)value; }
+    public override object BoxedValue => Value;
 
     public T Value
     {
@@ -92,23 +79,26 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
         }
     }
 
-    internal override bool Load(string text)
+    internal override void Load(string text)
     {
-        if (!ConfigText.TryParse(text, typeof(T), out object parsed)) return false;
-        value = (T)ClampValue(parsed);
-        return true;
+        try
+        {
+            object parsed = typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            value = (T)ClampValue(parsed);
+        }
+        catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) { }
     }
 }
 
+/// <summary>One plugin's settings: read from the file when made, written back by Save.</summary>
 public class ConfigFile
 {
-    readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new();
-    readonly Dictionary<ConfigDefinition, string> unbound = new(); // raw values read from the file, not bound yet
-    readonly object sync = new();
+    readonly Dictionary<(string, string), ConfigEntryBase> entries = new();
+    readonly Dictionary<(string, string), string> unbound = new(); // read from the file, not bound yet
 
     public ConfigFile(string configPath, bool saveOnInit)
     {
-        ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
+        ConfigFilePath = Path.GetFullPath(configPath);
         if (File.Exists(ConfigFilePath)) Read();
         else if (saveOnInit) Save();
     }
@@ -121,46 +111,36 @@ public class ConfigFile
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
     {
-        if (!typeof(IConvertible).IsAssignableFrom(typeof(T))) throw new ArgumentException($"Settings of type {typeof(T).Name} are not supported");
-        var definition = new ConfigDefinition(CheckName(section), CheckName(key));
-        ConfigEntry<T> entry;
-        lock (sync)
-        {
-            if (entries.TryGetValue(definition, out ConfigEntryBase bound))
-                return bound as ConfigEntry<T> ?? throw new InvalidOperationException($"{definition} is already bound as {bound.SettingType.Name}");
-            entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-            if (unbound.Remove(definition, out string saved)) entry.Load(saved);
-            entries.Add(definition, entry);
-        }
+        if (entries.TryGetValue((section, key), out ConfigEntryBase bound)) return (ConfigEntry<T>)bound;
+        var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
+        if (unbound.Remove((section, key), out string saved)) entry.Load(saved);
+        entries.Add((section, key), entry);
         if (SaveOnConfigSet) Save();
         return entry;
     }
 
-    /// <summary>Writes every bound entry and every raw value not bound yet, sections and keys in ordinal order.</summary>
+    /// <summary>Writes every bound entry and every value read but not bound yet, by section and key.</summary>
     public void Save()
     {
-        lock (sync)
+        var text = new StringBuilder();
+        string section = null;
+        foreach (var (s, key) in entries.Keys.Concat(unbound.Keys).OrderBy(k => k.Item1, StringComparer.Ordinal).ThenBy(k => k.Item2, StringComparer.Ordinal))
         {
-            var text = new StringBuilder();
-            string section = null;
-            foreach (ConfigDefinition d in entries.Keys.Concat(unbound.Keys).OrderBy(d => d.Section, StringComparer.Ordinal).ThenBy(d => d.Key, StringComparer.Ordinal))
+            if (s != section) text.Append(section == null ? "[" : "\n[").Append(section = s).Append("]\n");
+            string value = unbound.GetValueOrDefault((s, key));
+            if (entries.TryGetValue((s, key), out ConfigEntryBase e))
             {
-                if (d.Section != section) text.Append(section == null ? "[" : "\n[").Append(section = d.Section).Append("]\n");
-                text.Append('\n');
-                string value = unbound.GetValueOrDefault(d);
-                if (entries.TryGetValue(d, out ConfigEntryBase e))
-                {
-                    foreach (string line in e.Description.Description.Replace("\r", "").Split('\n'))
-                        if (line.Trim().Length > 0) text.Append("## ").Append(line).Append('\n');
-                    text.Append("# Default value: ").Append(ConfigText.ToText(e.DefaultValue)).Append('\n');
-                    value = ConfigText.ToText(e.BoxedValue);
-                }
-                text.Append(d.Key).Append(" = ").Append(value).Append('\n');
+                text.Append("\n## ").Append(e.Description.Description.Replace("\n", " ")).Append('\n');
+                text.Append("# Default value: ").Append(ToText(e.DefaultValue)).Append('\n');
+                value = ToText(e.BoxedValue);
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
-            File.WriteAllText(ConfigFilePath, text.ToString());
+            text.Append(key).Append(" = ").Append(value).Append('\n');
         }
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+        File.WriteAllText(ConfigFilePath, text.ToString());
     }
+
+    static string ToText(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
     void Read()
     {
@@ -168,47 +148,9 @@ public class ConfigFile
         foreach (string raw in File.ReadAllLines(ConfigFilePath))
         {
             string line = raw.Trim();
-            if (line.Length == 0 || line[0] == '#') continue;
-            if (line[0] == '[' && line[^1] == ']') section = line[1..^1].Trim();
-            else if (line.IndexOf('=') is int eq && eq > 0) unbound[new ConfigDefinition(section, line[..eq].Trim())] = line[(eq + 1)..].Trim();
+            int eq = line.IndexOf('=');
+            if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1].Trim();
+            else if (!line.StartsWith('#') && eq > 0) unbound[(section, line[..eq].Trim())] = line[(eq + 1)..].Trim();
         }
-    }
-
-    static string CheckName(string name) => string.IsNullOrWhiteSpace(name) || name.Trim() != name || name.IndexOfAny("=[]#\r\n".ToCharArray()) >= 0
-        ? throw new ArgumentException($"Invalid section or key name '{name}'") : name;
-}
-
-/// <summary>Values as the file holds them: invariant culture, bools as true/false, strings with \\ \n \r \t escaped.</summary>
-static class ConfigText
-{
-    internal static string ToText(object value) => value switch
-    {
-        null => "",
-        string s => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t"),
-        bool b => b ? "true" : "false",
-        _ => Convert.ToString(value, CultureInfo.InvariantCulture),
-    };
-
-    internal static bool TryParse(string text, Type type, out object value)
-    {
-        try
-        {
-            value = type == typeof(string) ? Unescape(text) : type.IsEnum ? Enum.Parse(type, text, true)
-                : type == typeof(bool) ? bool.Parse(text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-            return true;
-        }
-        catch (Exception e) when (e is FormatException or OverflowException or ArgumentException or InvalidCastException) { value = null; return false; }
-    }
-
-    static string Unescape(string text)
-    {
-        var s = new StringBuilder(text.Length);
-        for (int i = 0; i < text.Length; i++)
-        {
-            char c = text[i];
-            if (c == '\\' && i + 1 < text.Length) { c = text[++i]; c = c == 'n' ? '\n' : c == 'r' ? '\r' : c == 't' ? '\t' : c; }
-            s.Append(c);
-        }
-        return s.ToString();
     }
 }

@@ -15,14 +15,13 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             string line = $"[{level,-7}:{SourceName,10}] {data}";
-            lock (Logger.Lines) { Logger.Lines.Add(line); Console.Out.WriteLine(line); }
+            Logger.Lines.Add(line);
+            Console.Out.WriteLine(line);
         }
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

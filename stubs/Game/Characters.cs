@@ -183,8 +183,6 @@ public class Humanoid : Character
         m_hiddenRightItem = null;
         EquipItem(hidden, animation);
     }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && m_rightItem == item;
 }
 
 /// <summary>What a player can control while attached to it, such as a saddle.</summary>
@@ -396,7 +394,7 @@ public class MonsterAI : MonoBehaviour
 /// <summary>The saddle of a tamed creature: the rider's controls, riding and the mount's stamina.</summary>
 public class Sadle : MonoBehaviour, IDoodadController
 {
-    public enum Speed { Stop, Walk, Run, Turn, NoChange }
+    public enum Speed { Stop, Walk, Run }
 
     public Transform m_attachPoint;
     public string m_attachAnimation = "attach_lox";
@@ -496,8 +494,6 @@ public class Sadle : MonoBehaviour, IDoodadController
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public float GetRiderSkill() => m_rideSkill;
-    /// <summary>The speed of the last controls.</summary>
-    public Speed GetSpeed() => m_speed;
 }
 
 /// <summary>The third-person camera that follows the local player.</summary>

@@ -13,7 +13,6 @@ public class ItemDrop : MonoBehaviour
     {
         public enum AiTarget { Enemy, FriendHurt, Friend }
 
-        public int m_stack = 1;
         public bool m_equipped;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
@@ -55,7 +54,7 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_blunt, m_slash, m_pierce, m_fire, m_frost, m_lightning, m_poison, m_spirit;
     }
 }
 

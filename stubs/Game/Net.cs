@@ -37,7 +37,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_id != 0 && this != null;
     public bool IsOwner() => IsValid() && m_owner == LocalPeer;
-    public long GetOwner() => m_owner;
     public ZDOID GetZDOID() => new ZDOID(m_owner, m_id);
 
     public void Register(string name, Action<long> f) => m_rpcs[name] = f;
@@ -80,7 +79,7 @@ public class MessageHud
 
 public class Skills
 {
-    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Unarmed = 11, Run = 102, Jump = 100, Ride = 110 }
+    public enum SkillType { None = 0, Ride = 110 }
 
     /// <summary>Skill levels from 0 to 100.</summary>
     public readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();

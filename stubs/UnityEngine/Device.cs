@@ -19,8 +19,6 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
-        [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
         public static Camera main
         {
             get { foreach (var o in live.ToArray()) if (o is Camera c && c.isActiveAndEnabled) return c; return null; }

@@ -7,23 +7,21 @@ namespace UnityEngine;
 public static class Time
 {
     public static float deltaTime { get; internal set; }
-    public static float unscaledDeltaTime { get; internal set; }
     public static float time { get; internal set; }
     public static int frameCount { get; internal set; }
 }
 
 public static class FrameDriver
 {
-    // One frame: advances Time, runs Start (once), Update and LateUpdate on active and enabled behaviours in
-    // creation order, then Camera.onPreCull once per active camera, then due delayed Destroy calls.
+    // One frame: advances Time, runs Update and LateUpdate on active and enabled behaviours in creation order,
+    // then Camera.onPreCull once per active camera.
     public static void Step(float deltaTime = 1f / 60f)
     {
-        Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
+        Time.deltaTime = deltaTime;
         Time.time += deltaTime;
         Time.frameCount++;
         var behaviours = new List<Behaviour>();
         foreach (var o in Object.live.ToArray()) if (o is MonoBehaviour b && !b.destroyed) behaviours.Add(b);
-        foreach (var b in behaviours) if (Ready(b) && !b.started) { b.started = true; b.Send(Behaviour.MsgStart); }
         foreach (var b in behaviours) if (Ready(b)) b.Send(Behaviour.MsgUpdate);
         foreach (var b in behaviours) if (Ready(b)) b.Send(Behaviour.MsgLateUpdate);
         foreach (var o in Object.live.ToArray())
@@ -32,7 +30,6 @@ public static class FrameDriver
             try { Camera.onPreCull(c); }
             catch (Exception e) { Console.Error.WriteLine(e); }
         }
-        Object.RunDelayed();
     }
 
     public static void Run(int frames, float deltaTime = 1f / 60f) { for (int i = 0; i < frames; i++) Step(deltaTime); }

@@ -140,12 +140,12 @@ public class Component : Object
 
 public class Behaviour : Component
 {
-    internal const int MsgAwake = 0, MsgOnEnable = 1, MsgOnDisable = 2, MsgOnDestroy = 3, MsgStart = 4, MsgUpdate = 5, MsgLateUpdate = 6;
-    static readonly string[] messageNames = { "Awake", "OnEnable", "OnDisable", "OnDestroy", "Start", "Update", "LateUpdate" };
+    internal const int MsgAwake = 0, MsgOnEnable = 1, MsgOnDisable = 2, MsgOnDestroy = 3, MsgUpdate = 4, MsgLateUpdate = 5;
+    static readonly string[] messageNames = { "Awake", "OnEnable", "OnDisable", "OnDestroy", "Update", "LateUpdate" };
     static readonly Dictionary<Type, MethodInfo[]> messages = new Dictionary<Type, MethodInfo[]>();
 
     [SerializeField] bool m_Enabled = true;
-    internal bool awoken, enabledCalled, started;
+    internal bool awoken, enabledCalled;
 
     public bool enabled { get => m_Enabled; set { if (m_Enabled == value) return; m_Enabled = value; Sync(); } }
     public bool isActiveAndEnabled => !destroyed && m_Enabled && go != null && go.activeInHierarchy;

@@ -26,20 +26,12 @@ public static class Mathf
     public static float Exp(float p) => (float)Math.Exp(p);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Round(float f) => (float)Math.Round(f);
-    public static int RoundToInt(float f) => (int)Math.Round(f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-    public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
-    public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
-    public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
     public static float MoveTowards(float current, float target, float maxDelta) =>
         Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 }
 
 public struct Vector2
@@ -109,7 +101,6 @@ public struct Vector3
         float den = Mathf.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
         return den < 1e-15f ? 0f : Mathf.Acos(Mathf.Clamp(Dot(from, to) / den, -1f, 1f)) * Mathf.Rad2Deg;
     }
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -186,15 +177,6 @@ public struct Quaternion
         s = Mathf.Sqrt(1f + m22 - m00 - m11) * 2f;
         return new Quaternion((m02 + m20) / s, (m12 + m21) / s, 0.25f * s, (m10 - m01) / s);
     }
-    public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-    {
-        Vector3 axis = Vector3.Cross(from, to);
-        float angle = Vector3.Angle(from, to);
-        if (axis.sqrMagnitude > 1e-12f) return AngleAxis(angle, axis);
-        if (angle < 90f) return identity;
-        axis = Vector3.Cross(Mathf.Abs(from.x) < 0.9f ? Vector3.right : Vector3.up, from);
-        return AngleAxis(180f, axis);
-    }
 
     public static float Angle(Quaternion a, Quaternion b)
     {
@@ -215,11 +197,6 @@ public struct Quaternion
         if (d > 0.9995f) return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
         float th = (float)Math.Acos(d), s = Mathf.Sin(th), wa = Mathf.Sin((1f - t) * th) / s, wb = Mathf.Sin(t * th) / s;
         return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-    }
-    public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-    {
-        float angle = Angle(from, to);
-        return angle == 0f ? to : SlerpUnclamped(from, to, Mathf.Min(1f, maxDegreesDelta / angle));
     }
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -251,9 +228,7 @@ public struct Color
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new Color(1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color red => new Color(1f, 0f, 0f);
-    public static Color green => new Color(0f, 1f, 0f);
     public static Color blue => new Color(0f, 0f, 1f);
     public static Color gray => new Color(0.5f, 0.5f, 0.5f);
     public static Color grey => gray;
@@ -286,8 +261,6 @@ public struct Rect
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     public float xMin => x;
     public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
     public Vector2 size => new Vector2(width, height);
     public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 }

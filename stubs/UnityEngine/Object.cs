@@ -17,7 +17,6 @@ public sealed class SerializeField : Attribute { }
 public class Object
 {
     internal static readonly List<Object> live = new List<Object>();
-    static readonly List<KeyValuePair<Object, float>> delayed = new List<KeyValuePair<Object, float>>();
     static int dead;
     internal string objName = "";
     internal bool destroyed, dying;
@@ -52,18 +51,7 @@ public class Object
     internal virtual void Kill() => MarkDestroyed();
 
     public static void Destroy(Object obj) => DestroyImmediate(obj);
-    public static void Destroy(Object obj, float t)
-    {
-        if (t <= 0f) DestroyImmediate(obj);
-        else if (obj is not null) delayed.Add(new KeyValuePair<Object, float>(obj, Time.time + t));
-    }
     public static void DestroyImmediate(Object obj) { if (!(obj is null || obj.destroyed || obj.dying)) obj.Kill(); }
-    internal static void RunDelayed()
-    {
-        var due = delayed.FindAll(p => p.Value <= Time.time);
-        delayed.RemoveAll(p => p.Value <= Time.time);
-        foreach (var p in due) DestroyImmediate(p.Key);
-    }
 
     internal static List<Object> Query(Type type, bool inactive)
     {
@@ -78,18 +66,14 @@ public class Object
 
     public static Object Instantiate(Object original) => Clone(original, null, false, default, default);
     public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, default, default);
-    public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-
-    internal virtual Object CloneAsset() => throw new NotSupportedException("Cannot instantiate " + GetType().Name);
 
     static Object Clone(Object original, Transform parent, bool placed, Vector3 pos, Quaternion rot)
     {
         if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject src = original as GameObject ?? (original as Component)?.go;
-        if (src is null) { var a = original.CloneAsset(); a.objName = original.objName + "(Clone)"; return a; }
+        if (src is null) throw new NotSupportedException("Cannot instantiate " + original.GetType().Name);
         var map = new Dictionary<Object, Object>();
         GameObject root = CloneTree(src, map);
         root.objName = src.objName + "(Clone)";

@@ -25,7 +25,6 @@ public sealed class Mesh : Object
         get { var all = new List<int>(); foreach (var s in subs) all.AddRange(s); return all.ToArray(); }
         set { subs.Clear(); subs.Add(new int[0]); SetTriangles(value, 0); }
     }
-    public int vertexCount => verts.Length;
     public void SetVertices(List<Vector3> v) => verts = v.ToArray();
     public void SetNormals(List<Vector3> n) => norms = n.ToArray();
     public void SetUVs(int channel, List<Vector2> uv) => uvs[channel] = uv.ToArray();
@@ -39,7 +38,6 @@ public sealed class Mesh : Object
         subs[submesh] = (int[])t.Clone();
         if (calculateBounds) RecalculateBounds();
     }
-    public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
     public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; Array.Clear(uvs); subs.Clear(); subs.Add(new int[0]); bounds = default; }
     public void RecalculateBounds()
     {
@@ -74,13 +72,11 @@ public class Renderer : Component
     [SerializeField] Material[] m_Materials = new Material[0];
     [field: SerializeField] public bool enabled { get; set; } = true;
     [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-    [field: SerializeField] public bool receiveShadows { get; set; } = true;
     public Material sharedMaterial
     {
         get => m_Materials.Length > 0 ? m_Materials[0] : null;
         set { var m = m_Materials.Length > 0 ? (Material[])m_Materials.Clone() : new Material[1]; m[0] = value; m_Materials = m; }
     }
-    public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? new Material[0]).Clone(); }
     public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 }
 
@@ -132,12 +128,7 @@ public class Material : Object
     public void SetColor(string name, Color value) => colors[name] = value;
     public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-    public string[] shaderKeywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } set => keywords = new HashSet<string>(value ?? new string[0]); }
-    internal override Object CloneAsset() => new Material(this);
 }
 
 public class Texture : Object
@@ -156,7 +147,6 @@ public sealed class Texture2D : Texture
     Color32[] pixels;
     bool mips, readable = true;
     public TextureFormat format { get; private set; }
-    public bool isReadable => readable;
     public override int mipmapCount => mips ? (int)Math.Floor(Math.Log2(Math.Max(w, h))) + 1 : 1;
 
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -175,8 +165,6 @@ public sealed class Texture2D : Texture
     static int Wrap(int v, int n) => Math.Clamp(v, 0, n - 1);
 
     public Color GetPixel(int x, int y) { Readable(); return pixels[Wrap(y, h) * w + Wrap(x, w)]; }
-    public void SetPixel(int x, int y, Color color) { Readable(); if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = Store(color); }
-    public Color[] GetPixels() { Readable(); return Array.ConvertAll(pixels, c => (Color)c); }
     public Color32[] GetPixels32() { Readable(); return (Color32[])pixels.Clone(); }
     public void SetPixels(Color[] colors)
     {
@@ -217,7 +205,6 @@ public struct LOD
 public class LODGroup : Component
 {
     [SerializeField] LOD[] m_LODs = new LOD[0];
-    public int lodCount => m_LODs.Length;
     public LOD[] GetLODs() => Copy(m_LODs);
     public void SetLODs(LOD[] lods) => m_LODs = Copy(lods ?? new LOD[0]);
     public void RecalculateBounds() { }
@@ -227,7 +214,6 @@ public class LODGroup : Component
 public class Collider : Component
 {
     [field: SerializeField] public bool enabled { get; set; } = true;
-    [field: SerializeField] public bool isTrigger { get; set; }
 }
 public class BoxCollider : Collider
 {
@@ -250,9 +236,6 @@ public class CapsuleCollider : Collider
 public class Rigidbody : Component
 {
     [field: SerializeField] public bool isKinematic { get; set; }
-    [field: SerializeField] public bool useGravity { get; set; } = true;
-    [field: SerializeField] public float mass { get; set; } = 1f;
     [field: SerializeField] public RigidbodyInterpolation interpolation { get; set; }
     public Vector3 velocity { get; set; }
-    public Vector3 angularVelocity { get; set; }
 }

@@ -34,7 +34,6 @@ public class Transform : Component, IEnumerable
     public Transform root { get { var t = this; while (t.p is not null) t = t.p; return t; } }
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
-    public int GetSiblingIndex() => p is null ? 0 : p.kids.IndexOf(this);
     public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
     public Transform Find(string n)
     {
@@ -53,7 +52,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => lp; set => lp = value; }
     public Quaternion localRotation { get => lr; set => lr = value; }
     public Vector3 localScale { get => ls; set => ls = value; }
-    public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
 
     internal void World(out Vector3 pos, out Quaternion rot, out Vector3 scale)
     {
@@ -82,10 +80,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 TransformPoint(Vector3 point) { World(out var pos, out var rot, out var s); return pos + rot * Vector3.Scale(s, point); }
     public Vector3 InverseTransformPoint(Vector3 point) { World(out var pos, out var rot, out var s); return Div(Quaternion.Inverse(rot) * (point - pos), s); }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-    public Vector3 TransformVector(Vector3 vector) { World(out _, out var rot, out var s); return rot * Vector3.Scale(s, vector); }
-    public Vector3 InverseTransformVector(Vector3 vector) { World(out _, out var rot, out var s); return Div(Quaternion.Inverse(rot) * vector, s); }
 
     static float Div(float a, float b) => Mathf.Abs(b) < 1e-12f ? 0f : a / b;
     static Vector3 Div(Vector3 a, Vector3 b) => new Vector3(Div(a.x, b.x), Div(a.y, b.y), Div(a.z, b.z));
