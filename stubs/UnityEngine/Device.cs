@@ -19,9 +19,5 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        public static Camera main
-        {
-            get { foreach (var o in live.ToArray()) if (o is Camera c && c.isActiveAndEnabled) return c; return null; }
-        }
     }
 }

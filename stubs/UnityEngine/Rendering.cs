@@ -17,14 +17,6 @@ public sealed class Mesh : Object
     readonly List<int[]> subs = new List<int[]> { new int[0] };
     public Bounds bounds { get; set; }
 
-    public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-    public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-    public Vector2[] uv { get => (Vector2[])(uvs[0] ?? new Vector2[0]).Clone(); set => uvs[0] = (Vector2[])value?.Clone(); }
-    public int[] triangles
-    {
-        get { var all = new List<int>(); foreach (var s in subs) all.AddRange(s); return all.ToArray(); }
-        set { subs.Clear(); subs.Add(new int[0]); SetTriangles(value, 0); }
-    }
     public void SetVertices(List<Vector3> v) => verts = v.ToArray();
     public void SetNormals(List<Vector3> n) => norms = n.ToArray();
     public void SetUVs(int channel, List<Vector2> uv) => uvs[channel] = uv.ToArray();
@@ -38,7 +30,6 @@ public sealed class Mesh : Object
         subs[submesh] = (int[])t.Clone();
         if (calculateBounds) RecalculateBounds();
     }
-    public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; Array.Clear(uvs); subs.Clear(); subs.Add(new int[0]); bounds = default; }
     public void RecalculateBounds()
     {
         if (verts.Length == 0) { bounds = default; return; }
@@ -64,7 +55,6 @@ public class MeshFilter : Component
 {
     [SerializeField] Mesh m_Mesh;
     public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-    public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }
 }
 
 public class Renderer : Component
@@ -77,7 +67,6 @@ public class Renderer : Component
         get => m_Materials.Length > 0 ? m_Materials[0] : null;
         set { var m = m_Materials.Length > 0 ? (Material[])m_Materials.Clone() : new Material[1]; m[0] = value; m_Materials = m; }
     }
-    public Material material { get => sharedMaterial; set => sharedMaterial = value; }
 }
 
 public class MeshRenderer : Renderer { }
@@ -185,14 +174,7 @@ public sealed class Sprite : Object
 {
     Sprite() { }
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-    {
-        if (texture == null) throw new ArgumentNullException(nameof(texture));
-        return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
-    }
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
 }
 
 public struct LOD
@@ -207,7 +189,6 @@ public class LODGroup : Component
     [SerializeField] LOD[] m_LODs = new LOD[0];
     public LOD[] GetLODs() => Copy(m_LODs);
     public void SetLODs(LOD[] lods) => m_LODs = Copy(lods ?? new LOD[0]);
-    public void RecalculateBounds() { }
     static LOD[] Copy(LOD[] a) => Array.ConvertAll(a, l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])(l.renderers ?? new Renderer[0]).Clone()));
 }
 
@@ -219,11 +200,6 @@ public class BoxCollider : Collider
 {
     [field: SerializeField] public Vector3 center { get; set; }
     [field: SerializeField] public Vector3 size { get; set; } = Vector3.one;
-}
-public class SphereCollider : Collider
-{
-    [field: SerializeField] public Vector3 center { get; set; }
-    [field: SerializeField] public float radius { get; set; } = 0.5f;
 }
 public class CapsuleCollider : Collider
 {
@@ -237,5 +213,4 @@ public class Rigidbody : Component
 {
     [field: SerializeField] public bool isKinematic { get; set; }
     [field: SerializeField] public RigidbodyInterpolation interpolation { get; set; }
-    public Vector3 velocity { get; set; }
 }

@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine API: Transform (hierarchy and local/world space).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Vector3 lp;
     internal Quaternion lr = Quaternion.identity;
@@ -31,10 +30,8 @@ public class Transform : Component, IEnumerable
         }
         GameObject.SyncTree(go);
     }
-    public Transform root { get { var t = this; while (t.p is not null) t = t.p; return t; } }
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
-    public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
     public Transform Find(string n)
     {
         var t = this;
@@ -72,7 +69,6 @@ public class Transform : Component, IEnumerable
         set => lr = p is null ? value : Quaternion.Inverse(p.rotation) * value;
     }
     public Vector3 lossyScale { get { World(out _, out _, out var s); return s; } }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
