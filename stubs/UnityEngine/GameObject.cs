@@ -11,9 +11,7 @@ public sealed class GameObject : Object
     internal bool active = true;
     readonly Transform tr;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) { objName = name; tr = new Transform(); Attach(tr); }
-    public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
 
     public Transform transform => tr;
     public int layer { get; set; }
@@ -37,7 +35,6 @@ public sealed class GameObject : Object
     public Component GetComponent(Type type) { foreach (var c in comps) if (type.IsInstanceOfType(c)) return c; return null; }
     public T GetComponent<T>() { foreach (var c in comps) if (c is T t) return t; return default; }
     public Component GetComponent(string type) { foreach (var c in comps) if (c.GetType().Name == type || c.GetType().FullName == type) return c; return null; }
-    public T[] GetComponents<T>() => Cast<T>(Collect(typeof(T), false, true, false));
     public Component GetComponentInChildren(Type type, bool includeInactive = false) => First(Collect(type, true, includeInactive, true));
     public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
@@ -114,7 +111,6 @@ public class Component : Object
     public Component GetComponent(Type type) => go.GetComponent(type);
     public T GetComponent<T>() => go.GetComponent<T>();
     public Component GetComponent(string type) => go.GetComponent(type);
-    public T[] GetComponents<T>() => go.GetComponents<T>();
     public Component GetComponentInChildren(Type t, bool includeInactive = false) => go.GetComponentInChildren(t, includeInactive);
     public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);

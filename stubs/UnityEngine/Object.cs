@@ -53,16 +53,14 @@ public class Object
     public static void Destroy(Object obj) => DestroyImmediate(obj);
     public static void DestroyImmediate(Object obj) { if (!(obj is null || obj.destroyed || obj.dying)) obj.Kill(); }
 
-    internal static List<Object> Query(Type type, bool inactive)
+    /// <summary>Every live object of the type, active or not, prefabs included.</summary>
+    internal static T[] All<T>() where T : Object
     {
-        var r = new List<Object>();
+        var r = new List<T>();
         foreach (var o in live.ToArray())
-            if (!o.destroyed && type.IsInstanceOfType(o) && (inactive || Active(o))) r.Add(o);
-        return r;
+            if (!o.destroyed && o is T t) r.Add(t);
+        return r.ToArray();
     }
-    static bool Active(Object o) => o is GameObject g ? g.activeInHierarchy : !(o is Component c) || c.go.activeInHierarchy;
-    internal static T[] Cast<T>(List<Object> l) { var a = new T[l.Count]; for (int i = 0; i < a.Length; i++) a[i] = (T)(object)l[i]; return a; }
-    public static T[] FindObjectsOfType<T>() where T : Object => Cast<T>(Query(typeof(T), false));
 
     public static Object Instantiate(Object original) => Clone(original, null, false, default, default);
     public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, default, default);
@@ -170,6 +168,5 @@ public class Object
 
 public static class Resources
 {
-    public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Cast<T>(Object.Query(typeof(T), true));
-    public static Object[] FindObjectsOfTypeAll(Type type) => Object.Query(type, true).ToArray();
+    public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All<T>();
 }

@@ -71,7 +71,7 @@ public class Transform : Component
     public Vector3 lossyScale { get { World(out _, out _, out var s); return s; } }
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward => rotation * Vector3.forward;
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
     public Vector3 TransformPoint(Vector3 point) { World(out var pos, out var rot, out var s); return pos + rot * Vector3.Scale(s, point); }
