@@ -90,6 +90,17 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void J03_SaddleOnHighBackReachesDownOnlyItsDrape()
+    {
+        var fit = new SaddleFit
+        {
+            BackA = 0.15f, BackB = 0.2f, Lift = 0.5f, BackLine = new[] { 0f },
+            BlanketHalfLength = 0.24f, BlanketDrape = 0.05f, SeatHalfLength = 0.16f, SeatDrape = 0.02f
+        };
+        Assert.InRange(SaddleShape.Build(fit, false).Vertices.Min(v => v.y), 0.45f, 0.5f);
+    }
+
+    [Fact]
     public void J04_SettingsBoundAdminOrLocalAndMigrationsRunOnce()
     {
         var jump = W.Setting("Riding", "JumpEnabled", true);

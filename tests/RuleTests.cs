@@ -145,7 +145,7 @@ public sealed class RuleTests
     {
         var friendly = Weapon("friendly", 0.1f, 10f);
         friendly.m_shared.m_aiTargetType = ItemDrop.ItemData.AiTarget.FriendHurt;
-        Assert.Equal("fast,weak,a", Slots(Weapon("b", 2f, 10f), friendly, Weapon("harmless", 0.1f, 0f), Weapon("", 0.1f, 10f),
+        Assert.Equal("fast,a,b", Slots(Weapon("b", 2f, 10f), friendly, Weapon("harmless", 0.1f, 0f), Weapon("", 0.1f, 10f),
             Weapon("a", 2f, 10f), Weapon("weak", 2f, 5f), Weapon("fast", 1f, 50f)));
         var paw = Weapon("paw", 1f, 10f, "swipe");
         Assert.Equal("paw,tail,paw*", Slots(paw, paw.Clone(), Weapon("tail", 2f, 10f)));

@@ -27,7 +27,7 @@ namespace RideableTames
             {
                 BackA = 0.15f, BackB = 0.2f, Lift = 0.1f,
                 BackLine = new float[] { 0.02f, 0.015f, 0.01f, 0.005f, 0f, 0f, 0f, 0f, 0.005f, 0.01f, 0.02f, 0.03f, 0.04f },
-                BlanketHalfLength = 0.24f, BlanketDrape = 0.05f, SeatHalfLength = 0.16f, SeatDrape = 0f,
+                BlanketHalfLength = 0.24f, BlanketDrape = 0.15f, SeatHalfLength = 0.16f, SeatDrape = 0.1f,
                 GirthZ = 0.1f, GirthA = 0.15f, GirthB = 0.2f, GirthCenterY = -0.1f
             }
         };
@@ -39,7 +39,7 @@ namespace RideableTames
             {
                 BackA = 0.2f, BackB = 0.22f, Lift = 0.1f,
                 BackLine = new float[] { 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0.01f, 0.02f, 0.035f, 0.05f, 0.065f, 0.08f },
-                BlanketHalfLength = 0.26f, BlanketDrape = 0.07f, SeatHalfLength = 0.17f, SeatDrape = 0.01f,
+                BlanketHalfLength = 0.26f, BlanketDrape = 0.17f, SeatHalfLength = 0.17f, SeatDrape = 0.11f,
                 GirthZ = 0.08f, GirthA = 0.2f, GirthB = 0.22f, GirthCenterY = -0.12f
             }
         };
@@ -51,7 +51,7 @@ namespace RideableTames
             {
                 BackA = 0.13f, BackB = 0.19f, Lift = 0.1f,
                 BackLine = new float[] { 0.03f, 0.02f, 0.01f, 0f, 0f, 0f, 0f, 0f, 0.01f, 0.02f, 0.03f, 0.045f, 0.06f },
-                BlanketHalfLength = 0.25f, BlanketDrape = 0.04f, SeatHalfLength = 0.16f, SeatDrape = 0f,
+                BlanketHalfLength = 0.25f, BlanketDrape = 0.14f, SeatHalfLength = 0.16f, SeatDrape = 0.1f,
                 GirthZ = 0.12f, GirthA = 0.13f, GirthB = 0.19f, GirthCenterY = -0.09f
             }
         };

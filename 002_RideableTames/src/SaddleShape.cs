@@ -184,7 +184,7 @@ namespace RideableTames
 
         /// <summary>phi from which the shell is depth under the sloping surface.</summary>
         private static float PhiForDepth(SaddleFit fit, float depth) =>
-            Mathf.Acos(Mathf.Clamp((fit.BackB - fit.Lift - depth) / fit.BackB, -1f, 1f));
+            Mathf.Acos(Mathf.Clamp((fit.BackB - depth) / fit.BackB, -1f, 1f));
 
         /// <summary>The cantle rises at the rear end (u negative), the pommel at the front;
         /// both fade toward the sides.</summary>

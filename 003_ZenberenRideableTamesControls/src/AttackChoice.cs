@@ -17,10 +17,10 @@ namespace Zenberen.RideableTames.Controls
             // Weapons the AI may use in the current flying or walking state win; if none qualify,
             // every damaging enemy-targeted weapon stays eligible so the slots are not empty.
             var ready = all.Where(i => mount.IsFlying() ? i.m_shared.m_aiWhenFlying : i.m_shared.m_aiWhenWalking).ToList();
-            // Fastest interval first, then damage, then the ordinal name and prefab name, so every
+            // Fastest interval first, then the strongest, then the ordinal name and prefab name, so every
             // peer builds the same slot order.
             var candidates = (ready.Count > 0 ? ready : all).OrderBy(i => i.m_shared.m_aiAttackInterval)
-                .ThenBy(Damage).ThenBy(i => i.m_shared.m_name, StringComparer.Ordinal)
+                .ThenByDescending(Damage).ThenBy(i => i.m_shared.m_name, StringComparer.Ordinal)
                 .ThenBy(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : string.Empty, StringComparer.Ordinal).ToList();
             var result = new List<AttackChoice>();
             foreach (var item in candidates)
