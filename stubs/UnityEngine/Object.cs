@@ -62,12 +62,12 @@ public class Object
         return r.ToArray();
     }
 
-    public static Object Instantiate(Object original) => Clone(original, null, false, default, default);
-    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, default, default);
+    public static Object Instantiate(Object original) => Clone(original, null);
+    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent);
     public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
 
-    static Object Clone(Object original, Transform parent, bool placed, Vector3 pos, Quaternion rot)
+    static Object Clone(Object original, Transform parent)
     {
         if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject src = original as GameObject ?? (original as Component)?.go;
@@ -76,9 +76,8 @@ public class Object
         GameObject root = CloneTree(src, map);
         root.objName = src.objName + "(Clone)";
         Transform t = root.transform, st = src.transform;
-        if (!placed && parent is null) { pos = st.position; rot = st.rotation; placed = true; }
-        if (parent is not null) { t.p = parent; parent.kids.Add(t); }
-        if (placed) { t.position = pos; t.rotation = rot; }
+        if (parent is null) { t.position = st.position; t.rotation = st.rotation; }
+        else { t.p = parent; parent.kids.Add(t); }
         foreach (var pair in map)
             if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map, 0);
         GameObject.SyncTree(root);
@@ -108,7 +107,7 @@ public class Object
 
     // Serialized fields: public or [SerializeField], not [NonSerialized], not readonly, of a type the serializer handles.
     static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
-        const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+    const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
     static FieldInfo[] Serialized(Type t)
     {
