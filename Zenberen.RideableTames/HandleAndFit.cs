@@ -42,7 +42,7 @@ namespace Zenberen.RideableTames
         {
             // Same clamp range as HandleGrip uses for strapRest, so strap stretching stays
             // consistent with the built mesh.
-            height = PortMath.Clamp(height, 0.06f, 0.4f);
+            height = RidingMath.Clamp(height, 0.06f, 0.4f);
             return new HandlePart[]
             {
                 new HandlePart("pad", new Vector3(0.17f, 0.025f, 0.11f), 0.011f, new Vector3(0f, 0.0125f, 0f), HandleMaterial.Dark),
@@ -65,7 +65,7 @@ namespace Zenberen.RideableTames
             Vector3 half = size * 0.5f;
             // Radius is kept below 95% of the smallest half extent so the inner core box never
             // collapses to zero or negative size.
-            radius = PortMath.Clamp(radius, 0f, Math.Min(half.x, Math.Min(half.y, half.z)) * 0.95f);
+            radius = RidingMath.Clamp(radius, 0f, Math.Min(half.x, Math.Min(half.y, half.z)) * 0.95f);
             Vector3 inner = half - Vector3.one * radius;
             MeshData data = new MeshData();
             Vector3[] directions = new Vector3[]
@@ -95,9 +95,9 @@ namespace Zenberen.RideableTames
                         // rounds edges and corners.
                         Vector3 raw = Vector3.Scale(direction + tangent * tangentCoordinate + binormal * binormalCoordinate, half);
                         Vector3 coreRaw = new Vector3(
-                            PortMath.Clamp(raw.x, -inner.x, inner.x),
-                            PortMath.Clamp(raw.y, -inner.y, inner.y),
-                            PortMath.Clamp(raw.z, -inner.z, inner.z));
+                            RidingMath.Clamp(raw.x, -inner.x, inner.x),
+                            RidingMath.Clamp(raw.y, -inner.y, inner.y),
+                            RidingMath.Clamp(raw.z, -inner.z, inner.z));
                         Vector3 outward = raw - coreRaw;
                         // Points inside the flat part of a face have no offset from the core, so
                         // they take the face direction as normal.
@@ -215,7 +215,7 @@ namespace Zenberen.RideableTames
             // Both straps are built with the same rotation, so one stored value restores both.
             strapRot = strapL.localRotation;
             strapScale = strapL.localScale;
-            strapRest = PortMath.Clamp(height, 0.06f, 0.4f);
+            strapRest = RidingMath.Clamp(height, 0.06f, 0.4f);
         }
 
         internal bool Held { get; private set; }
@@ -276,13 +276,13 @@ namespace Zenberen.RideableTames
             // grip length of 0.23 and at most 0.99 in world units, then divided by the lossy
             // scale. For example, at scale 1 a span of 0.3 gives 0.39, so the grip's x scale
             // becomes 0.39/0.23 ≈ 1.70 and the caps sit at ±0.192.
-            float span2 = PortMath.Clamp(span + 0.09f, 0.23f * scale, 0.99f) / scale;
+            float span2 = RidingMath.Clamp(span + 0.09f, 0.23f * scale, 0.99f) / scale;
             grip.localScale = new Vector3(gripScale.x * span2 / 0.23f, gripScale.y, gripScale.z);
             capL.localPosition = new Vector3(-(span2 * 0.5f - 0.003f), 0f, 0f);
             capR.localPosition = new Vector3(span2 * 0.5f - 0.003f, 0f, 0f);
             // Strap tops move inward on the bar as the hands close, kept between 0.04 and 0.085. A
             // span of 0.3 gives 0.09, which is clamped to 0.085, the strap's resting x.
-            float inset = PortMath.Clamp(span / scale * 0.5f - 0.06f, 0.04f, 0.085f);
+            float inset = RidingMath.Clamp(span / scale * 0.5f - 0.06f, 0.04f, 0.085f);
             Strap(strapL, parts.TransformPoint(new Vector3(-0.085f, 0.012f, 0f)), bar.TransformPoint(new Vector3(-inset, 0f, 0f)), scale);
             Strap(strapR, parts.TransformPoint(new Vector3(0.085f, 0.012f, 0f)), bar.TransformPoint(new Vector3(inset, 0f, 0f)), scale);
             Held = true;
@@ -629,7 +629,7 @@ namespace Zenberen.RideableTames
                     // down to 0.03 s once the body has turned 15° or more away from it, so sharp
                     // turns catch up faster. At a 60 fps step (delta 0.0167) with no lag, the
                     // blend is 1 - e^(-0.0167/0.12) ≈ 0.13 of the way per frame.
-                    float seconds = 0.12f + -0.089999996f * PortMath.Clamp(Quaternion.Angle(facing, actual) / 15f, 0f, 1f);
+                    float seconds = 0.12f + -0.089999996f * RidingMath.Clamp(Quaternion.Angle(facing, actual) / 15f, 0f, 1f);
                     facing = Quaternion.Slerp(facing, actual, 1f - (float)Math.Exp(-delta / seconds));
                 }
                 turnFrame = Time.frameCount;

@@ -39,9 +39,9 @@ namespace Zenberen.RideableTames
             // This is a client pre-check: only the user stored on the saddle may ask, and a
             // shortfall is shown to the rider instead of being sent.
             if (!registered || player == null || GetUser(saddle) != player.GetZDOID().UserID) return;
-            float cost = PortMath.JumpCost(Runtime.JumpStamina.Value,
+            float cost = RidingMath.JumpCost(Runtime.JumpStamina.Value,
                 saddle.GetMaxStamina(), player.GetSkillFactor(Skills.SkillType.Ride));
-            if (!PortMath.CanPay(saddle.GetStamina(), cost))
+            if (!RidingMath.CanPay(saddle.GetStamina(), cost))
             {
                 player.Message(MessageHud.MessageType.Center, "坐騎耐力不足");
                 return;
@@ -62,9 +62,9 @@ namespace Zenberen.RideableTames
             if (creature == null || creature.IsDead() || !creature.IsTamed() ||
                 !creature.IsOnGround() || creature.InAttack() || creature.IsEncumbered() ||
                 creature.InDodge() || creature.IsKnockedBack() || creature.IsStaggering()) return;
-            float cost = PortMath.JumpCost(Runtime.JumpStamina.Value,
+            float cost = RidingMath.JumpCost(Runtime.JumpStamina.Value,
                 saddle.GetMaxStamina(), saddle.GetRiderSkill());
-            if (!PortMath.CanPay(saddle.GetStamina(), cost)) return;
+            if (!RidingMath.CanPay(saddle.GetStamina(), cost)) return;
             // The jump force is raised to the configured minimum for this one call and always
             // restored in finally.
             float original = creature.m_jumpForce;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Zenberen.RideableTames
 {
-    internal static class PortMath
+    internal static class RidingMath
     {
         internal static float JumpCost(float percent, float maximum, float skill)
         {
@@ -176,7 +176,7 @@ namespace Zenberen.RideableTames
             }
             else
             {
-                camera = PortMath.CameraStep(camera, ref velocity, seat, delta, time);
+                camera = RidingMath.CameraStep(camera, ref velocity, seat, delta, time);
             }
             shift = haveCamera ? creatureTransform.rotation * (camera - seat) : Vector3.zero;
             if (reported != saddle)
@@ -201,7 +201,7 @@ namespace Zenberen.RideableTames
         internal static float Maximum(Sadle saddle, float gameMaximum, float boatMaximum)
         {
             bool invalid;
-            float configured = PortMath.ParseCameraDistance(Runtime.CameraDistance.Value, out invalid);
+            float configured = RidingMath.ParseCameraDistance(Runtime.CameraDistance.Value, out invalid);
             if (invalid && !invalidLogged)
             {
                 invalidLogged = true;
@@ -220,7 +220,7 @@ namespace Zenberen.RideableTames
                 float actual = capsule.direction == 1 ? Math.Max(capsule.height, 2f * capsule.radius) : 2f * capsule.radius;
                 height = Math.Max(height, actual * Math.Abs(creature.transform.lossyScale.y));
             }
-            return PortMath.CameraMaximum(configured, gameMaximum, boatMaximum, height);
+            return RidingMath.CameraMaximum(configured, gameMaximum, boatMaximum, height);
         }
 
         private static void RestoreBody()
@@ -279,7 +279,7 @@ namespace Zenberen.RideableTames
             {
                 returningFromOurMount = false; return;
             }
-            __instance.m_maxDistance = PortMath.EaseCameraMaximum(target, ___m_distance, dt);
+            __instance.m_maxDistance = RidingMath.EaseCameraMaximum(target, ___m_distance, dt);
         }
 
         private static void Finalizer(GameCamera __instance, float __state)

@@ -15,35 +15,35 @@ namespace Tests;
 public sealed class RuleTests
 {
     [Fact]
-    public void PortMath_JumpCostAndPaymentTolerance()
+    public void RidingMath_JumpCostAndPaymentTolerance()
     {
-        Assert.Equal(20f, PortMath.JumpCost(10f, 200f, 0f), 4);
-        Assert.Equal(10f, PortMath.JumpCost(10f, 200f, 1f), 4);
-        Assert.Equal(10f, PortMath.JumpCost(10f, 200f, 3f), 4);
-        Assert.Equal(20f, PortMath.JumpCost(10f, 200f, -1f), 4);
-        Assert.Equal(0f, PortMath.JumpCost(-10f, 200f, 0f));
-        Assert.True(PortMath.CanPay(9.995f, 10f));
-        Assert.False(PortMath.CanPay(9.98f, 10f));
-        Assert.True(PortMath.CanPay(-5f, 0f));
+        Assert.Equal(20f, RidingMath.JumpCost(10f, 200f, 0f), 4);
+        Assert.Equal(10f, RidingMath.JumpCost(10f, 200f, 1f), 4);
+        Assert.Equal(10f, RidingMath.JumpCost(10f, 200f, 3f), 4);
+        Assert.Equal(20f, RidingMath.JumpCost(10f, 200f, -1f), 4);
+        Assert.Equal(0f, RidingMath.JumpCost(-10f, 200f, 0f));
+        Assert.True(RidingMath.CanPay(9.995f, 10f));
+        Assert.False(RidingMath.CanPay(9.98f, 10f));
+        Assert.True(RidingMath.CanPay(-5f, 0f));
     }
 
     [Fact]
-    public void PortMath_CameraStepSmoothsSnapsAndCaps()
+    public void RidingMath_CameraStepSmoothsSnapsAndCaps()
     {
         Vector3 v = new Vector3(1f, 2f, 3f), seat = new Vector3(0f, 1f, 0f);
-        Assert.Equal(seat, PortMath.CameraStep(new Vector3(5f, 5f, 5f), ref v, seat, 0.1f, 0f));
+        Assert.Equal(seat, RidingMath.CameraStep(new Vector3(5f, 5f, 5f), ref v, seat, 0.1f, 0f));
         Assert.Equal(Vector3.zero, v);
         v = Vector3.right;
-        Assert.Equal(Vector3.one, PortMath.CameraStep(Vector3.one, ref v, seat, 0f, 1f));
+        Assert.Equal(Vector3.one, RidingMath.CameraStep(Vector3.one, ref v, seat, 0f, 1f));
         Assert.Equal(Vector3.right, v);
         v = Vector3.zero;
-        float lag = Vector3.Distance(seat, PortMath.CameraStep(seat + Vector3.back, ref v, seat, 1f / 60f, 1.5f));
+        float lag = Vector3.Distance(seat, RidingMath.CameraStep(seat + Vector3.back, ref v, seat, 1f / 60f, 1.5f));
         Assert.Equal(0.99977f, lag, 4);
         v = new Vector3(0f, 100f, 0f);
-        Assert.Equal(seat, PortMath.CameraStep(seat + new Vector3(0f, -0.1f, 0f), ref v, seat, 0.1f, 1f));
+        Assert.Equal(seat, RidingMath.CameraStep(seat + new Vector3(0f, -0.1f, 0f), ref v, seat, 0.1f, 1f));
         Assert.Equal(Vector3.zero, v);
         v = Vector3.zero;
-        W.Near(seat + new Vector3(0f, 0f, -1.5f), PortMath.CameraStep(seat + new Vector3(0f, 0f, -10f), ref v, seat, 0.001f, 3f), 1e-4f);
+        W.Near(seat + new Vector3(0f, 0f, -1.5f), RidingMath.CameraStep(seat + new Vector3(0f, 0f, -10f), ref v, seat, 0.001f, 3f), 1e-4f);
     }
 
     [Theory]
@@ -57,24 +57,24 @@ public sealed class RuleTests
     [InlineData("500", 100f, false)]
     [InlineData("abc", float.NaN, true)]
     [InlineData("Infinity", float.NaN, true)]
-    public void PortMath_ParseCameraDistance(string text, float expected, bool invalid)
+    public void RidingMath_ParseCameraDistance(string text, float expected, bool invalid)
     {
-        Assert.Equal(expected, PortMath.ParseCameraDistance(text, out bool bad));
+        Assert.Equal(expected, RidingMath.ParseCameraDistance(text, out bool bad));
         Assert.Equal(invalid, bad);
     }
 
     [Fact]
-    public void PortMath_CameraMaximumAndEasing()
+    public void RidingMath_CameraMaximumAndEasing()
     {
-        Assert.Equal(6f, PortMath.CameraMaximum(0f, 6f, 12f, 8f));
-        Assert.Equal(12f, PortMath.CameraMaximum(12f, 6f, 6f, 1f));
-        Assert.Equal(2f, PortMath.CameraMaximum(2f, 6f, 6f, 1f));
-        Assert.Equal(12f, PortMath.CameraMaximum(float.NaN, 6f, 12f, 8f));
-        Assert.Equal(30f, PortMath.CameraMaximum(float.NaN, 6f, 6f, 20f));
-        Assert.Equal(6f, PortMath.CameraMaximum(float.NaN, 6f, 6f, 1f));
-        Assert.Equal(6f, PortMath.EaseCameraMaximum(6f, 4f, 0.1f));
-        Assert.Equal(6f + 10f * (float)Math.Exp(-1), PortMath.EaseCameraMaximum(6f, 16f, 0.4f), 4);
-        Assert.Equal(16f, PortMath.EaseCameraMaximum(6f, 16f, 0f));
+        Assert.Equal(6f, RidingMath.CameraMaximum(0f, 6f, 12f, 8f));
+        Assert.Equal(12f, RidingMath.CameraMaximum(12f, 6f, 6f, 1f));
+        Assert.Equal(2f, RidingMath.CameraMaximum(2f, 6f, 6f, 1f));
+        Assert.Equal(12f, RidingMath.CameraMaximum(float.NaN, 6f, 12f, 8f));
+        Assert.Equal(30f, RidingMath.CameraMaximum(float.NaN, 6f, 6f, 20f));
+        Assert.Equal(6f, RidingMath.CameraMaximum(float.NaN, 6f, 6f, 1f));
+        Assert.Equal(6f, RidingMath.EaseCameraMaximum(6f, 4f, 0.1f));
+        Assert.Equal(6f + 10f * (float)Math.Exp(-1), RidingMath.EaseCameraMaximum(6f, 16f, 0.4f), 4);
+        Assert.Equal(16f, RidingMath.EaseCameraMaximum(6f, 16f, 0f));
     }
 
     [Fact]
