@@ -557,7 +557,7 @@ namespace Zenberen.RideableTames
         internal float GripHeight = 0.25f;
         internal bool Exact;
         internal string Pose;
-        internal bool SaddleSeat104;
+        internal bool SaddleSeat;
         private Quaternion facing;
         private bool haveFacing;
         private Transform fallbackSeat;
@@ -600,13 +600,13 @@ namespace Zenberen.RideableTames
                 fit.GripLocal = new Vector3(0f, 0.12f, 0.20f);
                 fit.GripRotation = Quaternion.identity;
             }
-            SaddleSeatAlignment104.Configure(fit, saddle, kind);
+            SaddleSeatAlignment.Configure(fit, saddle, kind);
             return fit;
         }
 
         internal Vector3 Spot
         {
-            get { return SaddleSeat104 || Exact ? SeatBone.TransformPoint(SeatLocal) : fallbackSeat.position; }
+            get { return SaddleSeat || Exact ? SeatBone.TransformPoint(SeatLocal) : fallbackSeat.position; }
         }
 
         internal void Place(Transform seat, Transform handle, float delta)
@@ -636,7 +636,7 @@ namespace Zenberen.RideableTames
             }
             // Alignment gets the first chance to place the seat. The bone-based pose is only used
             // when it declines and both bones were found.
-            if (!SaddleSeatAlignment104.Place(this, seat, facing) && Exact)
+            if (!SaddleSeatAlignment.Place(this, seat, facing) && Exact)
             {
                 seat.SetPositionAndRotation(Spot + facing * new Vector3(0f, -0.071f, -0.103f), facing);
             }

@@ -191,7 +191,7 @@ static class MountedSlideAnglePatch
     }
 }
 
-internal static class SaddleSeatAlignment104
+internal static class SaddleSeatAlignment
 {
     internal static void Configure(MountFit fit, Sadle saddle, string kind)
     {
@@ -203,13 +203,13 @@ internal static class SaddleSeatAlignment104
         fit.SeatBone = attach.parent;
         // Seat sits 0.04 units behind the attach point along the bone's local Z.
         fit.SeatLocal = attach.localPosition + new Vector3(0f, 0f, -0.04f);
-        fit.SaddleSeat104 = true;
+        fit.SaddleSeat = true;
     }
 
     internal static bool Place(MountFit fit, Transform seat, Quaternion facing)
     {
         // Returns false so the caller places the seat itself when no bone fit was configured.
-        if (!fit.SaddleSeat104) return false;
+        if (!fit.SaddleSeat) return false;
         seat.SetPositionAndRotation(fit.SeatBone.TransformPoint(fit.SeatLocal), facing);
         return true;
     }
