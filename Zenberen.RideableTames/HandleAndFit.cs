@@ -81,15 +81,15 @@ namespace Zenberen.RideableTames
             {
                 Vector3 tangent = Math.Abs(direction.y) > 0.5f ? Vector3.right : Vector3.up;
                 Vector3 binormal = Vector3.Cross(direction, tangent);
-                int base_ = data.Vertices.Count;
+                int faceStart = data.Vertices.Count;
                 // With segments = 6 each face has 7×7 = 49 vertices and 72 triangles, giving 294
                 // vertices and 432 triangles for the box.
                 for (int row = 0; row <= segments; row++)
                 {
                     for (int column = 0; column <= segments; column++)
                     {
-                        float tangentCoordinate = ((float)column / (float)segments) * 2f - 1f;
-                        float binormalCoordinate = ((float)row / (float)segments) * 2f - 1f;
+                        float tangentCoordinate = ((float)column / segments) * 2f - 1f;
+                        float binormalCoordinate = ((float)row / segments) * 2f - 1f;
                         // Each face is a grid spanning the full box face. Points are pulled into
                         // the inner core box and pushed back out by radius along the offset, which
                         // rounds edges and corners.
@@ -111,7 +111,7 @@ namespace Zenberen.RideableTames
                 {
                     for (int column = 0; column < segments; column++)
                     {
-                        int first = base_ + row * (segments + 1) + column;
+                        int first = faceStart + row * (segments + 1) + column;
                         int second = first + 1;
                         // Indices step one row ahead with (segments + 1) vertices per row, so
                         // third is diagonal and fourth is directly above first.
@@ -161,8 +161,8 @@ namespace Zenberen.RideableTames
                 {
                     continue;
                 }
-                float wa = ((b.z - c.z) * (0f - c.x) + (c.x - b.x) * (z - c.z)) / denominator;
-                float wb = ((c.z - a.z) * (0f - c.x) + (a.x - c.x) * (z - c.z)) / denominator;
+                float wa = ((b.z - c.z) * -c.x + (c.x - b.x) * (z - c.z)) / denominator;
+                float wb = ((c.z - a.z) * -c.x + (a.x - c.x) * (z - c.z)) / denominator;
                 float wc = 1f - wa - wb;
                 // Small negative tolerance keeps points that lie exactly on shared edges.
                 if (wa >= -0.0001f && wb >= -0.0001f && wc >= -0.0001f)
@@ -276,10 +276,10 @@ namespace Zenberen.RideableTames
             // grip length of 0.23 and at most 0.99 in world units, then divided by the lossy
             // scale. For example, at scale 1 a span of 0.3 gives 0.39, so the grip's x scale
             // becomes 0.39/0.23 ≈ 1.70 and the caps sit at ±0.192.
-            float span2 = RidingMath.Clamp(span + 0.09f, 0.23f * scale, 0.99f) / scale;
-            grip.localScale = new Vector3(gripScale.x * span2 / 0.23f, gripScale.y, gripScale.z);
-            capL.localPosition = new Vector3(-(span2 * 0.5f - 0.003f), 0f, 0f);
-            capR.localPosition = new Vector3(span2 * 0.5f - 0.003f, 0f, 0f);
+            float barLength = RidingMath.Clamp(span + 0.09f, 0.23f * scale, 0.99f) / scale;
+            grip.localScale = new Vector3(gripScale.x * barLength / 0.23f, gripScale.y, gripScale.z);
+            capL.localPosition = new Vector3(-(barLength * 0.5f - 0.003f), 0f, 0f);
+            capR.localPosition = new Vector3(barLength * 0.5f - 0.003f, 0f, 0f);
             // Strap tops move inward on the bar as the hands close, kept between 0.04 and 0.085. A
             // span of 0.3 gives 0.09, which is clamped to 0.085, the strap's resting x.
             float inset = RidingMath.Clamp(span / scale * 0.5f - 0.06f, 0.04f, 0.085f);
@@ -380,7 +380,7 @@ namespace Zenberen.RideableTames
             bar.SetParent(parts, false);
             bar.localPosition = new Vector3(0f, height + 0.012f, 0f);
             Material[] replacements = MaterialsFor(original.sharedMaterial);
-            Character eventTarget = saddle.GetComponentInParent<Character>();
+            Character creature = saddle.GetComponentInParent<Character>();
             foreach (HandlePart spec in HandleGeometry.Parts(height))
             {
                 GameObject visual = new GameObject(spec.Name);
@@ -397,9 +397,9 @@ namespace Zenberen.RideableTames
                 // Replacement array order must match the integer values of HandleMaterial.
                 renderer.sharedMaterial = replacements[(int)spec.Material];
                 renderer.shadowCastingMode = ShadowCastingMode.Off;
-                if (eventTarget != null && Runtime.AddToLods != null)
+                if (creature != null && Runtime.AddToLods != null)
                 {
-                    Runtime.AddToLods.Invoke(null, new object[] { eventTarget.gameObject, renderer });
+                    Runtime.AddToLods.Invoke(null, new object[] { creature.gameObject, renderer });
                 }
             }
             return root;
@@ -469,12 +469,12 @@ namespace Zenberen.RideableTames
             {
                 replacement.color = Color.white;
             }
-            string[] childMaps = new string[]
+            string[] extraMaps = new string[]
             {
                 "_BumpMap", "_MetallicGlossMap", "_EmissionMap", "_OcclusionMap",
                 "_DetailAlbedoMap", "_DetailNormalMap", "_SpecGlossMap"
             };
-            foreach (string map in childMaps)
+            foreach (string map in extraMaps)
             {
                 if (replacement.HasProperty(map))
                 {
@@ -629,7 +629,7 @@ namespace Zenberen.RideableTames
                     // down to 0.03 s once the body has turned 15° or more away from it, so sharp
                     // turns catch up faster. At a 60 fps step (delta 0.0167) with no lag, the
                     // blend is 1 - e^(-0.0167/0.12) ≈ 0.13 of the way per frame.
-                    float seconds = 0.12f + -0.089999996f * RidingMath.Clamp(Quaternion.Angle(facing, actual) / 15f, 0f, 1f);
+                    float seconds = 0.12f + (0.03f - 0.12f) * RidingMath.Clamp(Quaternion.Angle(facing, actual) / 15f, 0f, 1f);
                     facing = Quaternion.Slerp(facing, actual, 1f - (float)Math.Exp(-delta / seconds));
                 }
                 turnFrame = Time.frameCount;
