@@ -63,7 +63,7 @@ namespace Zenberen.RideableTames.Controls
 
         private void ReceiveMove(long sender, Vector3 direction, int mode, float skill)
         {
-            if (!Accept(sender) || mode < 0 || mode > 3 || !Finite(direction) || !ControlMath.Finite(skill)) return;
+            if (!Accept(sender) || mode < ControlMath.Stop || mode > ControlMath.Run || !Finite(direction) || !ControlMath.Finite(skill)) return;
             direction.y = 0f; if (direction.sqrMagnitude < 0.0001f) direction = Creature.transform.forward; direction.Normalize();
             // Our four modes map to the native gaits: Stop 0, Run 2, Walk and Jog 1.
             Mode = mode; receivedAt = Time.time; var gait = mode == ControlMath.Stop ? 0 : mode == ControlMath.Run ? 2 : 1;
@@ -153,7 +153,7 @@ namespace Zenberen.RideableTames.Controls
     [HarmonyPatch(typeof(Player), "SetControls")]
     internal static class AttackInputs
     {
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static void Prefix(Player __instance, ref bool attack, ref bool attackHold, ref bool secondaryAttack, ref bool secondaryAttackHold, ref bool block, ref bool blockHold)
         {
             if (__instance != Player.m_localPlayer) return;

@@ -85,9 +85,8 @@ namespace Zenberen.RideableTames.Controls
                     Quad(triangles, a, b, c, d);
                 }
             }
-            var startPlug = start;
             // The start cap winds the reverse of the end cap so both face outward.
-            Quad(triangles, startPlug + 3, startPlug + 2, startPlug + 1, startPlug);
+            Quad(triangles, start + 3, start + 2, start + 1, start);
             var end = start + (points.Length - 1) * 4;
             Quad(triangles, end, end + 1, end + 2, end + 3);
         }

@@ -25,7 +25,7 @@ namespace Zenberen.RideableTames.Controls
         {
             if (p.a == 0) return p;
             // Only the brightest channel is kept, so the hue is dropped before the new tint.
-            var brightness = (float)Math.Max((int)p.r, Math.Max((int)p.g, (int)p.b));
+            var brightness = (float)Math.Max(p.r, Math.Max(p.g, p.b));
             return metal ? Pixel(brightness * 0.28f, brightness * 0.28f, brightness * 0.28f, p.a)
                 : Pixel(brightness * 0.58f, brightness * 0.35f, brightness * 0.19f, p.a);
         }

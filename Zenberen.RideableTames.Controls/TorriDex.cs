@@ -43,7 +43,7 @@ namespace Zenberen.RideableTames.Controls
          bar.localPosition=new Vector3(0,.047f,0);bar.localRotation=Quaternion.identity;grip.localScale=Vector3.one;
          capL.localPosition=new Vector3(-.112f,0,0);capR.localPosition=new Vector3(.112f,0,0);Upright(left,-.085f);Upright(right,.085f);rested=true;}
         void Upright(Transform upright,float x)
-        {upright.localPosition=new Vector3(x,.0295f,0);upright.localRotation=Quaternion.identity;upright.localScale=new Vector3(1,.035f/height,1);}
+        {upright.localPosition=new Vector3(x,.0295f,0);upright.localRotation=Quaternion.identity;upright.localScale=new Vector3(1,HarnessGeometry.RestHeight/height,1);}
     }
 
     internal sealed class WolfHarness : MonoBehaviour
