@@ -43,7 +43,7 @@ public sealed class RuleTests
         Assert.Equal(seat, RidingMath.CameraStep(seat + new Vector3(0f, -0.1f, 0f), ref v, seat, 0.1f, 1f));
         Assert.Equal(Vector3.zero, v);
         v = Vector3.zero;
-        W.Near(seat + new Vector3(0f, 0f, -1.5f), RidingMath.CameraStep(seat + new Vector3(0f, 0f, -10f), ref v, seat, 0.001f, 3f), 1e-4f);
+        TestWorld.Near(seat + new Vector3(0f, 0f, -1.5f), RidingMath.CameraStep(seat + new Vector3(0f, 0f, -10f), ref v, seat, 0.001f, 3f), 1e-4f);
     }
 
     [Theory]
@@ -119,7 +119,7 @@ public sealed class RuleTests
         var first = SaddleItem.ParseRecipe("Wood:3")[0];
         Assert.True(first.Recover);
         Assert.Equal(0, first.AmountPerLevel);
-        Assert.True(W.Logged("Recipe entry 'Wood:3:1' is ignored") > 0);
+        Assert.True(TestWorld.Logged("Recipe entry 'Wood:3:1' is ignored") > 0);
     }
 
     private static ItemDrop.ItemData Weapon(string name, float interval, float damage, string secondary = "")
@@ -206,7 +206,7 @@ public sealed class RuleTests
         Assert.Equal(49, loop.Length);
         Assert.Equal(-0.085f, loop[0].Point.x, 5);
         Assert.Equal(0.085f, loop[48].Point.x, 5);
-        W.Near(loop[0].Point + new Vector3(0.17f, 0f, 0f), loop[48].Point, 1e-5f);
+        TestWorld.Near(loop[0].Point + new Vector3(0.17f, 0f, 0f), loop[48].Point, 1e-5f);
         var vertices = new List<Vector3> { Vector3.zero };
         var uv = new List<Vector2> { Vector2.zero };
         var triangles = new List<int>();
@@ -237,9 +237,9 @@ public sealed class RuleTests
     public void MountedJump_RefusedForOtherSenderShortStaminaAndThrottle()
     {
         var stamina = typeof(Sadle).GetField("m_stamina", BindingFlags.NonPublic | BindingFlags.Instance);
-        var force = W.Setting("Riding", "MinimumJumpForce", 8f);
-        var (p, c) = W.Mount("Wolf", 200f);
-        Sadle saddle = W.SaddleOf(c);
+        var force = TestWorld.Setting("Riding", "MinimumJumpForce", 8f);
+        var (p, c) = TestWorld.Mount("Wolf", 200f);
+        Sadle saddle = TestWorld.SaddleOf(c);
         Player Remote(long id, float x)
         {
             ZNetView.LocalPeer = id;
@@ -260,15 +260,15 @@ public sealed class RuleTests
             c.m_jumpForce = 1f;
             World.Frame(p, Vector3.zero, jump: true);
             Assert.False(c.IsOnGround());
-            W.Frames(p, 7);
+            TestWorld.Frames(p, 7);
             Assert.True(c.IsOnGround());
             World.Frame(p, Vector3.zero, jump: true);
             Assert.True(c.IsOnGround());
-            W.Frames(p, 8);
+            TestWorld.Frames(p, 8);
             World.Frame(p, Vector3.zero, jump: true);
             Assert.False(c.IsOnGround());
         }
-        finally { force.Value = 8f; W.Off(p); }
+        finally { force.Value = 8f; TestWorld.Off(p); }
 
         Humanoid boar = World.SpawnTamed("Boar", new Vector3(220f, 0f, 0f));
         Player rider = Remote(2002, 219f);
@@ -280,8 +280,8 @@ public sealed class RuleTests
             World.Frame(rider, Vector3.zero, jump: true);
             Assert.True(rider.IsRiding());
             Assert.True(boar.IsOnGround());
-            Assert.Equal(100f, W.SaddleOf(boar).GetStamina());
+            Assert.Equal(100f, TestWorld.SaddleOf(boar).GetStamina());
         }
-        finally { W.Off(rider); }
+        finally { TestWorld.Off(rider); }
     }
 }

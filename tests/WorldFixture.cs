@@ -23,7 +23,7 @@ public sealed class WorldFixture
     }
 }
 
-internal static class W
+internal static class TestWorld
 {
     public const string Handle = "zenberen_packbeasts_handle";
 

@@ -10,14 +10,14 @@ using Zenberen.RideableTames;
 namespace Tests;
 
 [Collection("World")]
-public sealed class JobTests
+public sealed class FeatureTests
 {
     private static Recipe SaddleRecipe => ObjectDB.instance.m_recipes.Find(r => r.m_item.name == World.SaddleItemName);
 
     private static bool InLods(Character c, Renderer r) => c.GetComponent<LODGroup>().GetLODs().All(l => l.renderers.Contains(r));
 
     [Fact]
-    public void J01_SaddleItemRegisteredFromLoxWithOwnLookAndRecipe()
+    public void SaddleItemRegisteredFromLoxWithOwnLookAndRecipe()
     {
         Recipe recipe = SaddleRecipe;
         ItemDrop.ItemData.SharedData shared = recipe.m_item.m_itemData.m_shared;
@@ -33,24 +33,24 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J02_RecipeSettingsReachLiveRecipe()
+    public void RecipeSettingsReachLiveRecipe()
     {
-        var recipeSetting = W.Setting("Recipe", "Recipe", "");
-        var level = W.Setting("Recipe", "StationLevel", 1);
-        var station = W.Setting("Recipe", "Station", "");
-        var mounts = new[] { "Wolf", "Boar", "Deer" }.Select(k => W.Setting("Mounts", k, true)).ToArray();
+        var recipeSetting = TestWorld.Setting("Recipe", "Recipe", "");
+        var level = TestWorld.Setting("Recipe", "StationLevel", 1);
+        var station = TestWorld.Setting("Recipe", "Station", "");
+        var mounts = new[] { "Wolf", "Boar", "Deer" }.Select(k => TestWorld.Setting("Mounts", k, true)).ToArray();
         try
         {
             recipeSetting.Value = "LeatherScraps:3,Nothing:1";
             Assert.Equal(3, SaddleRecipe.m_resources.Single().m_amount);
-            Assert.Equal(1, W.Logged("Recipe item 'Nothing' does not exist"));
+            Assert.Equal(1, TestWorld.Logged("Recipe item 'Nothing' does not exist"));
             recipeSetting.Value = "Nothing:2";
             Assert.Equal(3, SaddleRecipe.m_resources.Single().m_amount);
             level.Value = 3;
             Assert.Equal(3, SaddleRecipe.m_minStationLevel);
             station.Value = "Forge";
             Assert.Equal("$piece_workbench", SaddleRecipe.m_craftingStation.m_name);
-            Assert.Equal(1, W.Logged("Crafting station 'Forge' does not exist"));
+            Assert.Equal(1, TestWorld.Logged("Crafting station 'Forge' does not exist"));
             station.Value = "None";
             Assert.Null(SaddleRecipe.m_craftingStation);
             mounts[0].Value = mounts[1].Value = false;
@@ -70,13 +70,13 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J03_TamedMountsGetMarkedFittedSaddleAndCanBeRidden()
+    public void TamedMountsGetMarkedFittedSaddleAndCanBeRidden()
     {
         float x = 30f;
         foreach (string kind in new[] { "Wolf", "Boar", "Deer" })
         {
-            var (p, c) = W.Spawn(kind, x += 10f);
-            Sadle saddle = W.SaddleOf(c);
+            var (p, c) = TestWorld.Spawn(kind, x += 10f);
+            Sadle saddle = TestWorld.SaddleOf(c);
             Assert.NotNull(saddle.GetComponent<MountMarker>());
             Transform model = saddle.transform.Find("model");
             Assert.Equal("q8rt_saddle_" + kind, model.GetComponent<MeshFilter>().sharedMesh.name);
@@ -85,12 +85,12 @@ public sealed class JobTests
             Assert.True(World.Saddle(p, c));
             Assert.True(World.Ride(p, c));
             Assert.True(p.IsRiding());
-            W.Off(p);
+            TestWorld.Off(p);
         }
     }
 
     [Fact]
-    public void J03_SaddleOnHighBackReachesDownOnlyItsDrape()
+    public void SaddleOnHighBackReachesDownOnlyItsDrape()
     {
         var fit = new SaddleFit
         {
@@ -101,12 +101,12 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J04_SettingsBoundAdminOrLocalAndMigrationsRunOnce()
+    public void SettingsBoundAdminOrLocalAndMigrationsRunOnce()
     {
-        var jump = W.Setting("Riding", "JumpEnabled", true);
-        var stamina = W.Setting("Riding", "JumpStaminaPercent", 3f);
+        var jump = TestWorld.Setting("Riding", "JumpEnabled", true);
+        var stamina = TestWorld.Setting("Riding", "JumpStaminaPercent", 3f);
         Assert.Contains(jump.Description.Tags, t => t is ConfigurationManagerAttributes a && a.IsAdminOnly == true);
-        Assert.DoesNotContain(W.Setting("Handle", "ShowHandle", true).Description.Tags, t => t is ConfigurationManagerAttributes);
+        Assert.DoesNotContain(TestWorld.Setting("Handle", "ShowHandle", true).Description.Tags, t => t is ConfigurationManagerAttributes);
         try
         {
             stamina.Value = 7f;
@@ -117,25 +117,25 @@ public sealed class JobTests
             Runtime.Shutdown();
             Runtime.Initialize(World.BasePlugin);
             Assert.Equal(7f, stamina.Value);
-            Assert.Equal(1, W.Logged("Applied PackBeasts 1.7.6 defaults"));
-            Assert.Equal(1, W.Logged("Rider 1.0.1 mounted jumping enabled"));
+            Assert.Equal(1, TestWorld.Logged("Applied PackBeasts 1.7.6 defaults"));
+            Assert.Equal(1, TestWorld.Logged("Rider 1.0.1 mounted jumping enabled"));
         }
         finally { stamina.Value = 3f; }
     }
 
     [Fact]
-    public void J05_JumpWhileRidingLiftsMountAndCostsStaminaCrouchGetsOff()
+    public void JumpWhileRidingLiftsMountAndCostsStaminaCrouchGetsOff()
     {
-        var (p, c) = W.Mount("Wolf", 50f);
-        Sadle saddle = W.SaddleOf(c);
+        var (p, c) = TestWorld.Mount("Wolf", 50f);
+        Sadle saddle = TestWorld.SaddleOf(c);
         try
         {
             c.Jump();
-            W.Frames(p, 1);
+            TestWorld.Frames(p, 1);
             Assert.True(c.IsOnGround());
             p.m_skills.m_levels[Skills.SkillType.Ride] = 50f;
             c.m_jumpForce = 2f;
-            W.Frames(p, 10);
+            TestWorld.Frames(p, 10);
             float before = saddle.GetStamina(), top = 0f;
             World.Frame(p, Vector3.zero, jump: true);
             Assert.Equal(2.25f, before - saddle.GetStamina(), 3);
@@ -146,19 +146,19 @@ public sealed class JobTests
             World.Frame(p, Vector3.zero, crouch: true);
             Assert.False(p.IsRiding());
         }
-        finally { W.Off(p); }
+        finally { TestWorld.Off(p); }
     }
 
     [Fact]
-    public void J06_HandleBuiltGripFollowsHandsAndHandItemsPutAway()
+    public void HandleBuiltGripFollowsHandsAndHandItemsPutAway()
     {
-        var (p, c) = W.Spawn("Boar", 60f);
-        var show = W.Setting("Handle", "ShowHandle", true);
+        var (p, c) = TestWorld.Spawn("Boar", 60f);
+        var show = TestWorld.Setting("Handle", "ShowHandle", true);
         try
         {
             World.Saddle(p, c);
             FrameDriver.Run(2);
-            Transform saddle = W.SaddleOf(c).transform, root = saddle.Find(W.Handle), bar = root.Find("parts/bar");
+            Transform saddle = TestWorld.SaddleOf(c).transform, root = saddle.Find(TestWorld.Handle), bar = root.Find("parts/bar");
             MeshRenderer[] parts = root.GetComponentsInChildren<MeshRenderer>(true);
             Assert.Equal("capL,capR,grip,pad,rivetL,rivetR,strapL,strapR", string.Join(",", parts.Select(r => r.name).OrderBy(n => n, System.StringComparer.Ordinal)));
             Assert.All(parts, r => Assert.True(r.sharedMaterial.name.StartsWith("zenberen_packbeasts_") && InLods(c, r), r.name));
@@ -166,72 +166,72 @@ public sealed class JobTests
             Vector3 rest = bar.localPosition;
             Assert.Equal("$item_club", p.GetCurrentWeapon().m_shared.m_name);
             World.Ride(p, c);
-            W.Frames(p, 1);
+            TestWorld.Frames(p, 1);
             Assert.Equal("$item_playerunarmed", p.GetCurrentWeapon().m_shared.m_name);
-            Assert.Equal("attach_asksvin", W.SaddleOf(c).m_attachAnimation);
-            W.Near(saddle.TransformPoint(new Vector3(0f, SaddleShape.SeatHeight(MountShapes.Boar.Fit), -0.04f)), p.transform.position);
-            W.Near(W.Hands(p), bar.position);
+            Assert.Equal("attach_asksvin", TestWorld.SaddleOf(c).m_attachAnimation);
+            TestWorld.Near(saddle.TransformPoint(new Vector3(0f, SaddleShape.SeatHeight(MountShapes.Boar.Fit), -0.04f)), p.transform.position);
+            TestWorld.Near(TestWorld.Hands(p), bar.position);
             show.Value = false;
-            W.Frames(p, 1);
+            TestWorld.Frames(p, 1);
             Assert.False(root.gameObject.activeSelf);
             show.Value = true;
-            W.Frames(p, 1);
+            TestWorld.Frames(p, 1);
             Assert.True(root.gameObject.activeSelf);
-            W.Off(p);
-            W.Frames(p, 1);
-            W.Near(rest, bar.localPosition);
+            TestWorld.Off(p);
+            TestWorld.Frames(p, 1);
+            TestWorld.Near(rest, bar.localPosition);
             Assert.Equal("$item_club", p.GetCurrentWeapon().m_shared.m_name);
         }
-        finally { show.Value = true; W.Off(p); }
+        finally { show.Value = true; TestWorld.Off(p); }
     }
 
     [Fact]
-    public void J07_RidingZoomLimitFromSettingEasedBackAfterGettingOff()
+    public void RidingZoomLimitFromSettingEasedBackAfterGettingOff()
     {
-        var distance = W.Setting("Camera", "CameraDistanceWhileRiding", "Auto");
-        var (p, c) = W.Mount("Wolf", 70f);
+        var distance = TestWorld.Setting("Camera", "CameraDistanceWhileRiding", "Auto");
+        var (p, c) = TestWorld.Mount("Wolf", 70f);
         try
         {
             const string warning = "CameraDistanceWhileRiding must be Auto, 0, or a number";
-            int warned = W.Logged(warning);
+            int warned = TestWorld.Logged(warning);
             distance.Value = "abc";
-            W.Frames(p, 3);
-            Assert.Equal(warned + 1, W.Logged(warning));
+            TestWorld.Frames(p, 3);
+            Assert.Equal(warned + 1, TestWorld.Logged(warning));
             distance.Value = "12";
             ZInput.ScrollWheel = -1f;
-            W.Frames(p, 2);
+            TestWorld.Frames(p, 2);
             Assert.Equal(12f, World.Camera.GetDistance(), 3);
             Assert.Equal(6f, World.Camera.m_maxDistance);
             ZInput.ScrollWheel = 0f;
-            W.Off(p);
-            W.Frames(p, 1);
+            TestWorld.Off(p);
+            TestWorld.Frames(p, 1);
             Assert.InRange(World.Camera.GetDistance(), 10f, 11.9f);
-            W.Frames(p, 120);
+            TestWorld.Frames(p, 120);
             Assert.InRange(World.Camera.GetDistance(), 6f, 6.1f);
         }
-        finally { distance.Value = "Auto"; W.Off(p); }
+        finally { distance.Value = "Auto"; TestWorld.Off(p); }
     }
 
     [Fact]
-    public void J08_RiddenMountClimbsSixtyDegrees()
+    public void RiddenMountClimbsSixtyDegrees()
     {
-        var (p, c) = W.Mount("Deer", 80f);
+        var (p, c) = TestWorld.Mount("Deer", 80f);
         Assert.Equal(60f, c.GetSlideAngle());
         Assert.Equal(45f, p.GetSlideAngle());
-        W.Off(p);
+        TestWorld.Off(p);
         Assert.Equal(45f, c.GetSlideAngle());
     }
 
     [Fact]
-    public void J09_GaitsFromInputAndStopWithoutInput()
+    public void GaitsFromInputAndStopWithoutInput()
     {
-        var (p, c) = W.Mount("Wolf", 90f);
+        var (p, c) = TestWorld.Mount("Wolf", 90f);
         Vector3 ahead = new Vector3(0f, 0f, 1f);
         float Speed(Vector3 move, bool run = false)
         {
-            W.Frames(p, 20, move, run);
+            TestWorld.Frames(p, 20, move, run);
             Vector3 start = c.transform.position;
-            W.Frames(p, 60, move, run);
+            TestWorld.Frames(p, 60, move, run);
             return Vector3.Distance(start, c.transform.position);
         }
         bool Moves() { Vector3 a = c.transform.position; FrameDriver.Step(); return a != c.transform.position; }
@@ -250,18 +250,18 @@ public sealed class JobTests
             ZInput.LeftStick = Vector2.zero;
             ZInput.Buttons.Add("Forward");
             Assert.Equal(c.m_walkSpeed, Speed(ahead), 2);
-            W.Off(p);
-            W.Frames(p, 1);
+            TestWorld.Off(p);
+            TestWorld.Frames(p, 1);
             Assert.False((bool)typeof(Character).GetField("m_walk", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(c));
         }
-        finally { W.Off(p); }
+        finally { TestWorld.Off(p); }
     }
 
     [Fact]
-    public void J10_MountAttacksBySlotCostStaminaAndClearRiderAttack()
+    public void MountAttacksBySlotCostStaminaAndClearRiderAttack()
     {
-        var (p, c) = W.Mount("Wolf", 100f);
-        Sadle saddle = W.SaddleOf(c);
+        var (p, c) = TestWorld.Mount("Wolf", 100f);
+        Sadle saddle = TestWorld.SaddleOf(c);
         void Attack(string animation, bool attack, bool block, bool secondary, float cost)
         {
             float before = saddle.GetStamina();
@@ -270,7 +270,7 @@ public sealed class JobTests
             Assert.Equal(animation, c.GetCurrentAttack()?.m_attackAnimation);
             Assert.Equal(cost, before - saddle.GetStamina(), 3);
             Assert.False(p.InAttack());
-            W.Frames(p, 40);
+            TestWorld.Frames(p, 40);
         }
         try
         {
@@ -278,11 +278,11 @@ public sealed class JobTests
             Attack("pounce", false, true, false, 8f);
             Attack("lunge", false, false, true, 8f);
         }
-        finally { W.Off(p); }
+        finally { TestWorld.Off(p); }
     }
 
     [Fact]
-    public void J11_SaddleAndHandleTexturesRecolouredOnce()
+    public void SaddleAndHandleTexturesRecolouredOnce()
     {
         Material material = SaddleLook.Material;
         Texture2D texture = (Texture2D)material.mainTexture;
@@ -290,10 +290,10 @@ public sealed class JobTests
         Color cloth = texture.GetPixel(60, 60);
         Assert.True(cloth.b > cloth.g && cloth.g > cloth.r, "cloth " + cloth);
         Assert.Same(texture, SaddleLook.Material.mainTexture);
-        var (p, c) = W.Spawn("Boar", 110f);
+        var (p, c) = TestWorld.Spawn("Boar", 110f);
         World.Saddle(p, c);
         FrameDriver.Run(2);
-        Transform bar = W.SaddleOf(c).transform.Find(W.Handle + "/parts/bar");
+        Transform bar = TestWorld.SaddleOf(c).transform.Find(TestWorld.Handle + "/parts/bar");
         Assert.Equal("zenberen_navy_brown_leather", bar.Find("grip").GetComponent<MeshRenderer>().sharedMaterial.mainTexture.name);
         Texture2D brass = (Texture2D)bar.Find("capL").GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
         Assert.Equal("zenberen_navy_brown_brass", brass.name);
@@ -302,12 +302,12 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void J12_WolfCollarBuiltGripAtNeckHandleRestsLow()
+    public void WolfCollarBuiltGripAtNeckHandleRestsLow()
     {
-        var (p, c) = W.Spawn("Wolf", 120f);
+        var (p, c) = TestWorld.Spawn("Wolf", 120f);
         World.Saddle(p, c);
         FrameDriver.Run(3);
-        Transform root = W.SaddleOf(c).transform.Find(W.Handle), bar = root.Find("parts/bar");
+        Transform root = TestWorld.SaddleOf(c).transform.Find(TestWorld.Handle), bar = root.Find("parts/bar");
         Transform collar = root.Find("parts/zenberen_wolf_neck_collar");
         Assert.True(collar.gameObject.activeInHierarchy);
         Assert.Equal("zenberen_wolf_neck_collar", collar.GetComponent<MeshFilter>().sharedMesh.name);
@@ -316,12 +316,12 @@ public sealed class JobTests
         Vector3 grip = neck.TransformPoint(new Vector3(0.02184f, -0.11636f, 0f));
         Assert.Equal(0.1f, Vector3.Distance(grip, root.position), 3);
         Assert.True(Vector3.Dot(root.position - grip, neck.Find("Head").position - neck.position) > 0f);
-        W.Near(new Vector3(0f, 0.047f, 0f), bar.localPosition, 1e-4f);
+        TestWorld.Near(new Vector3(0f, 0.047f, 0f), bar.localPosition, 1e-4f);
         World.Ride(p, c);
-        W.Frames(p, 1);
-        W.Near(W.Hands(p), bar.position);
-        W.Off(p);
-        W.Frames(p, 1);
-        W.Near(new Vector3(0f, 0.047f, 0f), bar.localPosition, 1e-4f);
+        TestWorld.Frames(p, 1);
+        TestWorld.Near(TestWorld.Hands(p), bar.position);
+        TestWorld.Off(p);
+        TestWorld.Frames(p, 1);
+        TestWorld.Near(new Vector3(0f, 0.047f, 0f), bar.localPosition, 1e-4f);
     }
 }
